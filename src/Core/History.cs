@@ -1,0 +1,18 @@
+using System.IO;
+
+namespace Cynoria.Core;
+public static class History
+{
+    public static string Dir {get{return AppSettings.Dir;}}
+    /// <summary>
+    /// The name is built from today's date at each call, so a new file starts after midnight.
+    /// </summary>
+    public static string FilePath {get{return System.IO.Path.Combine(Dir,"history-"+System.DateTime.Now.ToString("yyyy-MM-dd")+".log");}}
+    public static void Write(string action,string detail)
+    {
+        // Any failure while logging is swallowed, so a write problem never reaches the user action
+        // being recorded.
+        try{Directory.CreateDirectory(Dir);string line=System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")+"  |  "+action+"  |  "+detail+System.Environment.NewLine;File.AppendAllText(FilePath,line);}
+        catch{}
+    }
+}
