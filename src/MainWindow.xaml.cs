@@ -625,9 +625,9 @@ public partial class MainWindow : Window
         // drive when the folder is deeper or unknown.
         int driveAt = driveList.FindIndex(d => string.Equals(d.Root, _fmPath, StringComparison.OrdinalIgnoreCase));
         drives.SelectedIndex = driveAt >= 0 ? driveAt : 0;
-        // Also fires when Fill moves the selection to match a drive root, which then navigates to
-        // that same root again.
-        drives.SelectionChanged += (_, _) => { if (drives.SelectedIndex >= 0 && drives.SelectedIndex < driveList.Count) Go(driveList[drives.SelectedIndex].Root); };
+        // Also fires when Fill moves the selection to match a drive root; that root is already
+        // _fmPath, so it is not navigated to a second time.
+        drives.SelectionChanged += (_, _) => { if (drives.SelectedIndex >= 0 && drives.SelectedIndex < driveList.Count && !string.Equals(driveList[drives.SelectedIndex].Root, _fmPath, StringComparison.OrdinalIgnoreCase)) Go(driveList[drives.SelectedIndex].Root); };
 
         DockPanel.SetDock(drives, Dock.Left);
         nav.Children.Add(drives);
@@ -760,9 +760,10 @@ public partial class MainWindow : Window
         }, en != null));
         Action paste = () =>
         {
-            // Counts only the items that succeeded; a failure shows its message, which the final
-            // count then overwrites.
+            // Counts only the items that succeeded; a failure's message is kept after the final
+            // count.
             int done = 0;
+            string failed = "";
             // Iterates a copy, because a cut clears the clipboard after the loop.
             foreach (var src in FileManager.Clipboard.ToList())
             {
@@ -780,13 +781,14 @@ public partial class MainWindow : Window
                     else File.Copy(src, target, false);
                     done++;
                 }
-                catch (Exception e) { ActionInfo.Text = e.Message; }
+                catch (Exception e) { failed = " " + e.Message; }
             }
             // A cut is emptied once pasted, since its sources have moved; a copy can be pasted
             // again.
             if (FileManager.ClipboardIsCut) FileManager.Clipboard.Clear();
-            ActionInfo.Text = $"Pasted {done} item(s).";
+            // Filled first, since Fill shows the folder's path in the same status line.
             fill();
+            ActionInfo.Text = $"Pasted {done} item(s)." + failed;
         };
         menu.Items.Add(Item(FileManager.ClipboardIsCut ? "Paste (move here)" : "Paste", paste, hasClip));
         menu.Items.Add(new Separator());
@@ -812,8 +814,8 @@ public partial class MainWindow : Window
             try
             {
                 var where = Removal.Delete(en.FullPath, en.IsDir, _cfg);
-                ActionInfo.Text = $"Removed {en.Display} - {Removal.WhereText(where)}.";
                 fill();
+                ActionInfo.Text = $"Removed {en.Display} - {Removal.WhereText(where)}.";
             }
             catch (Exception e) { ActionInfo.Text = e.Message; }
         }, en != null));
@@ -844,6 +846,16 @@ public partial class MainWindow : Window
         // the copy part-way.
         foreach (var f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)), false);
         foreach (var d in Directory.GetDirectories(from)) CopyFolder(d, Path.Combine(to, Path.GetFileName(d)));
+    }
+
+    private void OpenFolder(string dir)
+    {
+        try
+        {
+            Directory.CreateDirectory(dir);
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = "explorer.exe", Arguments = "\"" + dir + "\"", UseShellExecute = true });
+        }
+        catch (Exception e) { ActionInfo.Text = e.Message; }
     }
 
     private static void OpenWith(string path)

@@ -10,25 +10,6 @@ using Microsoft.Win32.SafeHandles;
 namespace Cynoria.Core;
 
 /// <summary>
-/// Which of the four sources the date used — printed beside it so a user
-/// reading "2024-03-10" knows whether a publisher wrote that, or whether it
-/// is an estimate pointing at something else on the disk.
-/// </summary>
-public enum DateSource
-{
-    /// <summary>The installer wrote it into InstallDate itself.</summary>
-    Declared,
-    /// <summary>When Windows last wrote this uninstall entry.</summary>
-    RegistryKey,
-    /// <summary>The folder the program lives in was created on or about then.</summary>
-    InstallFolder,
-    /// <summary>The program file named by the entry was created on or about then.</summary>
-    ProgramFile,
-    /// <summary>Nothing else pointed anywhere sensible.</summary>
-    None
-}
-
-/// <summary>
 /// Pure logic for Windows' InstallDate values, and the estimates used when an
 /// entry declares none.
 /// </summary>

@@ -131,7 +131,7 @@ public static class InstalledApps
                     {
                         IsStore = true,
                         InstallLocation = a.Location,
-                        DateFrom = date != null ? DateSource.Folder : DateSource.None
+                        DateFrom = date != null ? DateSource.InstallFolder : DateSource.None
                     });
                     fromStore++;
                 }
@@ -153,9 +153,8 @@ public static class InstalledApps
         timer.Stop();
         // Listed counts what is left after duplicates are removed, less the store apps; this
         // assumes no store app was dropped as a duplicate.
-        report = new LoadReport(listed: list.Count - fromStore, hidden: hiddenCount,
-                                unreadable: unreadable, store: fromStore,
-                                milliseconds: timer.ElapsedMilliseconds);
+        report = new LoadReport(Registry: list.Count - fromStore, Store: fromStore, Hidden: hiddenCount,
+                                Skipped: unreadable, Milliseconds: timer.ElapsedMilliseconds);
         return list;
     }
 

@@ -72,9 +72,10 @@ namespace Cynoria.Core
                 {
                     try
                     {
-                        // This reuses the searcher as it is; it is not reset before the fallback.
-                        // Only this search failing ends with a report carrying searchError and no
-                        // items.
+                        // The searcher is put back on the default site first, or it would ask
+                        // Microsoft Update again. Only this search failing ends with a report
+                        // carrying searchError and no items.
+                        searcher.ServerSelection = 0; // ssDefault
                         result = searcher.Search(Query);
                     }
                     catch (Exception ex)
