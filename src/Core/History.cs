@@ -11,8 +11,8 @@ public static class History
     public static void Write(string action,string detail)
     {
         // Any failure while logging is swallowed, so a write problem never reaches the user action
-        // being recorded.
-        try{Directory.CreateDirectory(Dir);string line=System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")+"  |  "+action+"  |  "+detail+System.Environment.NewLine;File.AppendAllText(FilePath,line);}
+        // being recorded. Nothing is written once the log is switched off in Options.
+        try{if(!AppSettings.Load().LogHistory)return;Directory.CreateDirectory(Dir);string line=System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")+"  |  "+action+"  |  "+detail+System.Environment.NewLine;File.AppendAllText(FilePath,line);}
         catch{}
     }
 }

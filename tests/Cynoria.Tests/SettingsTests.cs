@@ -80,9 +80,17 @@ public class SettingsTests
     [Fact]
     public void History_AddsALineToTodaysFile()
     {
+        var cfg = AppSettings.Load();
+        cfg.LogHistory = true;
+        cfg.Save();
         History.Write("Uninstall", "Tool -> started");
         Assert.EndsWith("  |  Uninstall  |  Tool -> started" + Environment.NewLine, File.ReadAllText(History.FilePath));
         Assert.Equal("history-" + DateTime.Now.ToString("yyyy-MM-dd") + ".log", Path.GetFileName(History.FilePath));
+
+        cfg.LogHistory = false;
+        cfg.Save();
+        History.Write("Uninstall", "Other -> started");
+        Assert.DoesNotContain("Other", File.ReadAllText(History.FilePath));
     }
 
     [Fact]
