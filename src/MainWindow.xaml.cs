@@ -665,11 +665,12 @@ public partial class MainWindow : Window
         void Fill()
         {
             path.Text = _fmPath;
-            list.ItemsSource = FileManager.List(_fmPath, _cfg.ShowHidden);
-            ActionInfo.Text = _fmPath;
+            // A folder that cannot be listed says why, rather than showing as empty.
+            try { list.ItemsSource = FileManager.List(_fmPath, _cfg.ShowHidden); ActionInfo.Text = _fmPath; }
+            catch (Exception e) { list.ItemsSource = null; ActionInfo.Text = e.Message; }
             int at = FileManager.Drives().FindIndex(d => string.Equals(d.Root, _fmPath, StringComparison.OrdinalIgnoreCase));
-            // Changed only when the index differs, because setting it raises SelectionChanged and
-            // navigates.
+            // Changed only when the index differs, because setting it raises SelectionChanged; that
+            // root is already _fmPath, so it is not navigated to again.
             if (at >= 0 && drives.SelectedIndex != at) drives.SelectedIndex = at;
         }
 
@@ -774,8 +775,10 @@ public partial class MainWindow : Window
                     string target = FileManager.UniqueTarget(_fmPath, Path.GetFileName(src));
                     if (Directory.Exists(src))
                     {
-                        if (FileManager.ClipboardIsCut) Directory.Move(src, target);
-                        else CopyFolder(src, target);
+                        // Directory.Move cannot cross volumes, so another drive gets a copy and the
+                        // source is deleted once the copy is whole.
+                        if (FileManager.ClipboardIsCut && string.Equals(Path.GetPathRoot(src), Path.GetPathRoot(target), StringComparison.OrdinalIgnoreCase)) Directory.Move(src, target);
+                        else { CopyFolder(src, target); if (FileManager.ClipboardIsCut) Directory.Delete(src, true); }
                     }
                     else if (FileManager.ClipboardIsCut) File.Move(src, target);
                     else File.Copy(src, target, false);
@@ -839,13 +842,17 @@ public partial class MainWindow : Window
         }, en != null));
     }
 
-    private static void CopyFolder(string from, string to)
+    private static void CopyFolder(string from, string to, string? top = null)
     {
+        // The first target is skipped wherever it is met, so a folder pasted inside itself is not
+        // copied into its own copy.
+        top ??= to;
         Directory.CreateDirectory(to);
         // Never overwrites: a file already present at the target makes File.Copy throw and stops
         // the copy part-way.
         foreach (var f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)), false);
-        foreach (var d in Directory.GetDirectories(from)) CopyFolder(d, Path.Combine(to, Path.GetFileName(d)));
+        foreach (var d in Directory.GetDirectories(from))
+            if (!string.Equals(d, top, StringComparison.OrdinalIgnoreCase)) CopyFolder(d, Path.Combine(to, Path.GetFileName(d)), top);
     }
 
     private void OpenFolder(string dir)

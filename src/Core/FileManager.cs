@@ -117,7 +117,8 @@ public static class FileManager
     public static System.Collections.Generic.List<FsEntry> List(string dir,bool showHidden=false)
     {
         System.Collections.Generic.List<FsEntry> list=new System.Collections.Generic.List<FsEntry>();
-        try
+        // No catch around the listing: a folder that cannot be read, or is gone, throws, so the
+        // caller can say why instead of showing it as empty.
         {
             foreach(string d in Directory.GetDirectories(dir))
             {
@@ -139,7 +140,7 @@ public static class FileManager
                 if(hidden&&!showHidden)continue;
                 list.Add(new FsEntry(SafeName(f),f,false,size,dt,hidden));
             }
-        }catch{}
+        }
         // Folders come before files, and each group is sorted by display name ignoring case under
         // the current culture.
         return list.OrderByDescending(e=>e.IsDir).ThenBy(e=>e.Display,System.StringComparer.CurrentCultureIgnoreCase).ToList();

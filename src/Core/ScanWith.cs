@@ -109,9 +109,9 @@ public static class ScanWith
             psi.ArgumentList.Add("-File");
             // A null path is passed as an empty argument, and the scanner reports that itself.
             psi.ArgumentList.Add(path ?? "");
-            Process.Start(psi);
             // Started only means the process was launched; the result of the scan is never read
-            // here.
+            // here, so the handle is let go at once.
+            Process.Start(psi)?.Dispose();
             return (true, scanner.Name + " is scanning: " + path);
         }
         catch (Exception ex)

@@ -13,7 +13,8 @@ namespace Cynoria.UI;
 /// Include sub pages. Same flat palette as the rest of the app.
 ///
 /// Nothing is written to disk until Save is chosen, and Cancel puts back the settings and
-/// the theme that were in place when the window opened.
+/// the theme that were in place when the window opened. Closing the window any other way counts
+/// as Cancel.
 /// </summary>
 public sealed class OptionsWindow : Window
 {
@@ -79,6 +80,8 @@ public sealed class OptionsWindow : Window
         // Setting the index raises SelectionChanged, which builds the General page. The ListBox
         // starts with no selection, so this change always fires.
         _pages.SelectedIndex = 0;
+        // The title bar's close button and Alt+F4 leave DialogResult unset; Save and Cancel set it.
+        Closing += (_, _) => { if (DialogResult == null) CancelNow(); };
     }
 
     // ---- the outer shell: category list + page host + option footer -------------------
@@ -226,8 +229,9 @@ public sealed class OptionsWindow : Window
         {
             Dlg.Info(this, "Startup could not be changed", why, "Close");
             // Only the startup tick is rolled back. Other edits stay in _cfg, and the window stays
-            // open so the user can save again.
+            // open so the user can save again; the page is rebuilt from _cfg so the tick shows it.
             _cfg.StartWithWindows = _startWithWindowsAtOpen;
+            RenderPage();
             return;
         }
         // Taken from the live theme rather than from a collector, because the theme may have

@@ -5,7 +5,7 @@ namespace Cynoria.Tests;
 public class FilesTests
 {
     [Fact]
-    public void List_PutsFoldersFirst_AndLeavesHiddenOutUnlessAsked()
+    public void List_PutsFoldersFirst_LeavesHiddenOutUnlessAsked_AndSaysWhenItCannotRead()
     {
         var dir = Temp.Dir();
         Directory.CreateDirectory(Path.Combine(dir, "b"));
@@ -14,7 +14,7 @@ public class FilesTests
 
         Assert.Equal(new[] { "b", "a.txt" }, FileManager.List(dir).Select(e => e.Name));
         Assert.Equal(new[] { "b", ".hidden", "a.txt" }, FileManager.List(dir, showHidden: true).Select(e => e.Name));
-        Assert.Empty(FileManager.List(Path.Combine(dir, "missing")));
+        Assert.Throws<DirectoryNotFoundException>(() => FileManager.List(Path.Combine(dir, "missing")));
     }
 
     [Fact]
