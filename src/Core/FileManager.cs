@@ -44,7 +44,7 @@ public static class FeatureRegistry
     /// <summary>
     /// Returns null for an unknown id, so callers must check before using the result.
     /// </summary>
-    public static Feature ById(string id){return System.Linq.Enumerable.FirstOrDefault(All,f=>f.Id==id);}
+    public static Feature ById(string id){return All.FirstOrDefault(f=>f.Id==id);}
 }
 public sealed record FsEntry(string Name,string FullPath,bool IsDir,long Size,System.DateTime Modified,bool IsHidden=false)
 {
@@ -113,7 +113,7 @@ public static class FileManager
         if(list.Count==0){string r=System.IO.Path.GetPathRoot(System.Environment.SystemDirectory)??"C:\\";list.Add(new DriveItem(r,"","disk",0,0));}
         return list;
     }
-    public static string[] Roots(){return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(Drives(),d=>d.Root));}
+    public static string[] Roots(){return Drives().Select(d=>d.Root).ToArray();}
     public static System.Collections.Generic.List<FsEntry> List(string dir,bool showHidden=false)
     {
         System.Collections.Generic.List<FsEntry> list=new System.Collections.Generic.List<FsEntry>();

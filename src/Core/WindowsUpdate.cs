@@ -171,11 +171,10 @@ namespace Cynoria.Core
                 }
 
                 // Drivers up top — that is why we opened this door.
-                items = System.Linq.Enumerable.ToList(
-                    System.Linq.Enumerable.ThenBy(
-                        System.Linq.Enumerable.OrderByDescending(items, x => x.IsDriver),
-                        x => x.Title,
-                        StringComparer.CurrentCultureIgnoreCase));
+                items = items
+                    .OrderByDescending(x => x.IsDriver)
+                    .ThenBy(x => x.Title, StringComparer.CurrentCultureIgnoreCase)
+                    .ToList();
             }
             catch (Exception ex)
             {

@@ -282,7 +282,7 @@ public sealed class OptionsWindow : Window
         // Each rule is copied as well. RuleRow ticks change rule objects in place, so sharing them
         // would leak those edits into the snapshot.
         _cfg.JunkRules = new System.Collections.Generic.List<JunkRule>(
-            System.Linq.Enumerable.Select(b.JunkRules, r => new JunkRule
+            b.JunkRules.Select(r => new JunkRule
             {
                 Pattern = r.Pattern,
                 Description = r.Description,
@@ -1082,8 +1082,8 @@ public sealed class OptionsWindow : Window
         switch (el)
         {
             // TextBlock is not a Control, so it needs its own case, and only fg applies to it.
-            case TextBlock:
-                if (fg != null) ((TextBlock)el).Foreground = Theme.Brush(fg);
+            case TextBlock tb:
+                if (fg != null) tb.Foreground = Theme.Brush(fg);
                 break;
             case Border br:
                 if (bg != null) br.Background = Theme.Brush(bg);
