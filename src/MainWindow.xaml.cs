@@ -236,9 +236,9 @@ public partial class MainWindow : Window
         Grid.SetRow(bar, 0);
         grid.Children.Add(bar);
 
-        var lv = new ListView { Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new Thickness(0) };
+        var lv = new ListView { Background = Brushes.Transparent, BorderThickness = new Thickness(0) };
         lv.View = BuildColumns();
-        lv.AddHandler(System.Windows.Controls.Primitives.ButtonBase.ClickEvent, new RoutedEventHandler((_, e) =>
+        lv.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((_, e) =>
         {
             // Only header clicks on columns bound with DisplayMemberBinding carry a sort key; the
             // key is the binding path, which FillApps matches by name.
@@ -319,7 +319,7 @@ public partial class MainWindow : Window
                                      (a.Publisher ?? "").Contains(_filter, StringComparison.OrdinalIgnoreCase))
                          .ToList();
 
-        System.Collections.Generic.IEnumerable<InstalledApp> ordered = _sortKey switch
+        IEnumerable<InstalledApp> ordered = _sortKey switch
         {
             "Name"            => _sortAsc ? shown.OrderBy(a => a.Name, StringComparer.CurrentCultureIgnoreCase)
                                           : shown.OrderByDescending(a => a.Name, StringComparer.CurrentCultureIgnoreCase),
@@ -348,11 +348,11 @@ public partial class MainWindow : Window
     /// Newest first by default. Programs with no recorded date sort to the end either way,
     /// so they never drown out the dates we actually have.
     /// </summary>
-    private static System.Collections.Generic.IEnumerable<InstalledApp> ByInstallDate(List<InstalledApp> items, bool ascending)
+    private static IEnumerable<InstalledApp> ByInstallDate(List<InstalledApp> items, bool ascending)
     {
         // Raw date strings are compared ordinally, so this order is chronological only while every
         // raw value uses one fixed-width, most-significant-first format.
-        System.Collections.Generic.IEnumerable<InstalledApp> dated = items.Where(a => !string.IsNullOrWhiteSpace(a.InstallDateRaw));
+        IEnumerable<InstalledApp> dated = items.Where(a => !string.IsNullOrWhiteSpace(a.InstallDateRaw));
         var undated = items.Where(a => string.IsNullOrWhiteSpace(a.InstallDateRaw))
                            .OrderBy(a => a.Name, StringComparer.CurrentCultureIgnoreCase);
         var sorted = ascending
@@ -615,11 +615,11 @@ public partial class MainWindow : Window
         // Some PCs have no C: at all, so the drive comes from a list, not from a letter.
         List<DriveItem> driveList = FileManager.Drives();
 
-        var list = new ListView { Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new Thickness(0) };
+        var list = new ListView { Background = Brushes.Transparent, BorderThickness = new Thickness(0) };
         var path = new TextBox { Margin = new Thickness(0, 0, 8, 0) };
 
         var nav = new DockPanel { LastChildFill = true, Margin = new Thickness(0, 0, 0, 10) };
-        var drives = new System.Windows.Controls.ComboBox { Width = 250, Margin = new Thickness(0, 0, 8, 0) };
+        var drives = new ComboBox { Width = 250, Margin = new Thickness(0, 0, 8, 0) };
         foreach (var d in driveList) drives.Items.Add(d.Text);
         // The drop-down starts on the drive whose root equals the current folder, or the first
         // drive when the folder is deeper or unknown.

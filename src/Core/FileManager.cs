@@ -19,7 +19,7 @@ public static class FeatureRegistry
     /// renaming a constant does not rename any group.
     /// </summary>
     public const string Engine="Engines", Tools="Tools";
-    public static readonly System.Collections.Generic.IReadOnlyList<Feature> All=new System.Collections.Generic.List<Feature>{
+    public static readonly IReadOnlyList<Feature> All=new List<Feature>{
         new Feature("uninstall","Uninstaller",      "Remove a program and scan everything it leaves behind.","Engines","🗑",true,true),
         new Feature("forced",   "Force Removal",    "For programs whose own uninstaller is missing or broken.","Engines","🔨",false,true),
         new Feature("quick",    "Batch Uninstall",  "Remove several programs in a row after one restore point.","Engines","⚡",false,false),
@@ -46,7 +46,7 @@ public static class FeatureRegistry
     /// </summary>
     public static Feature ById(string id){return All.FirstOrDefault(f=>f.Id==id);}
 }
-public sealed record FsEntry(string Name,string FullPath,bool IsDir,long Size,System.DateTime Modified,bool IsHidden=false)
+public sealed record FsEntry(string Name,string FullPath,bool IsDir,long Size,DateTime Modified,bool IsHidden=false)
 {
     public string SizeText{get{return IsDir?"":Human(Size);}}
     public string Kind{get{return IsDir?(IsHidden?"Folder (hidden)":"Folder"):(IsHidden?"File (hidden)":"File");}}
@@ -88,12 +88,12 @@ public sealed record DriveItem(string Root,string Label,string Kind,long FreeByt
 public static class FileManager
 {
     /// <summary>One user's clipboard, a list of paths and whether they were cut.</summary>
-    public static readonly System.Collections.Generic.List<string> Clipboard=new System.Collections.Generic.List<string>();
+    public static readonly List<string> Clipboard=new List<string>();
     public static bool ClipboardIsCut;
     /// <summary>All the drives on this computer. A drive that is not ready is listed without sizes.</summary>
-    public static System.Collections.Generic.List<DriveItem> Drives()
+    public static List<DriveItem> Drives()
     {
-        System.Collections.Generic.List<DriveItem> list=new System.Collections.Generic.List<DriveItem>();
+        List<DriveItem> list=new List<DriveItem>();
         try
         {
             foreach(DriveInfo d in DriveInfo.GetDrives())
@@ -110,19 +110,19 @@ public static class FileManager
         }catch{}
         // The list is never empty: if enumeration fails or finds nothing, the root of the system
         // folder stands in, falling back to "C:\" when no root can be taken.
-        if(list.Count==0){string r=System.IO.Path.GetPathRoot(System.Environment.SystemDirectory)??"C:\\";list.Add(new DriveItem(r,"","disk",0,0));}
+        if(list.Count==0){string r=Path.GetPathRoot(Environment.SystemDirectory)??"C:\\";list.Add(new DriveItem(r,"","disk",0,0));}
         return list;
     }
     public static string[] Roots(){return Drives().Select(d=>d.Root).ToArray();}
-    public static System.Collections.Generic.List<FsEntry> List(string dir,bool showHidden=false)
+    public static List<FsEntry> List(string dir,bool showHidden=false)
     {
-        System.Collections.Generic.List<FsEntry> list=new System.Collections.Generic.List<FsEntry>();
+        List<FsEntry> list=new List<FsEntry>();
         // No catch around the listing: a folder that cannot be read, or is gone, throws, so the
         // caller can say why instead of showing it as empty.
         {
             foreach(string d in Directory.GetDirectories(dir))
             {
-                System.DateTime dt=System.DateTime.MinValue;bool hidden=false;
+                DateTime dt=DateTime.MinValue;bool hidden=false;
                 try{dt=Directory.GetLastWriteTime(d);}catch{}
                 try{hidden=IsHidden(d);}catch{}
                 // Hidden state comes from IsHidden, so items marked System are also left out
@@ -132,7 +132,7 @@ public static class FileManager
             }
             foreach(string f in Directory.GetFiles(dir))
             {
-                long size=0;System.DateTime dt=System.DateTime.MinValue;bool hidden=false;
+                long size=0;DateTime dt=DateTime.MinValue;bool hidden=false;
                 // A file that cannot be read keeps size 0 and the minimum date instead of being
                 // dropped from the listing.
                 try{FileInfo fi=new FileInfo(f);size=fi.Length;dt=fi.LastWriteTime;}catch{}
@@ -143,9 +143,9 @@ public static class FileManager
         }
         // Folders come before files, and each group is sorted by display name ignoring case under
         // the current culture.
-        return list.OrderByDescending(e=>e.IsDir).ThenBy(e=>e.Display,System.StringComparer.CurrentCultureIgnoreCase).ToList();
+        return list.OrderByDescending(e=>e.IsDir).ThenBy(e=>e.Display,StringComparer.CurrentCultureIgnoreCase).ToList();
     }
-    static string SafeName(string path){try{return System.IO.Path.GetFileName(path)??path;}catch{return path;}}
+    static string SafeName(string path){try{return Path.GetFileName(path)??path;}catch{return path;}}
     /// <summary>If a file or folder is marked hidden or is a system item.</summary>
     public static bool IsHidden(string path)
     {
@@ -158,7 +158,7 @@ public static class FileManager
         long bytes=0;int files=0,folders=0;
         // An explicit stack instead of recursion, so very deep trees cannot overflow the call
         // stack.
-        var stack=new System.Collections.Generic.Stack<string>();stack.Push(dir);
+        var stack=new Stack<string>();stack.Push(dir);
         while(stack.Count>0)
         {
             string cur=stack.Pop();
@@ -188,15 +188,15 @@ public static class FileManager
     /// <summary>A path that does not exist yet, adding a number to the name if the name is taken.</summary>
     public static string UniqueTarget(string dir,string name)
     {
-        string target=System.IO.Path.Combine(dir,name);
+        string target=Path.Combine(dir,name);
         if(!File.Exists(target)&&!Directory.Exists(target))return target;
         // The number is placed before the extension: "report.txt" becomes "report (2).txt", then
         // "report (3).txt".
-        string baseName=System.IO.Path.GetFileNameWithoutExtension(name);
-        string ext=System.IO.Path.GetExtension(name);
+        string baseName=Path.GetFileNameWithoutExtension(name);
+        string ext=Path.GetExtension(name);
         for(int i=2;i<1000;i++)
         {
-            string candidate=System.IO.Path.Combine(dir,baseName+" ("+i+")"+ext);
+            string candidate=Path.Combine(dir,baseName+" ("+i+")"+ext);
             if(!File.Exists(candidate)&&!Directory.Exists(candidate))return candidate;
         }
         // After 998 taken candidates the original, occupied path is returned, so the caller may

@@ -68,7 +68,7 @@ public static class InstallDates
 
     [DllImport("advapi32.dll", EntryPoint = "RegQueryInfoKeyW", CharSet = CharSet.Unicode)]
     private static extern int RegQueryInfoKey(IntPtr hKey,
-        System.Text.StringBuilder? lpClass, IntPtr lpcchClass, IntPtr lpReserved,
+        StringBuilder? lpClass, IntPtr lpcchClass, IntPtr lpReserved,
         out int lpcSubKeys, out int lpcbMaxSubKeyLen, out int lpcbMaxClassLen,
         out int lpcValues, out int lpcbMaxValueNameLen, out int lpcbMaxValueLen,
         out int lpcbSecurityDescriptor, out long lpftLastWriteTime);

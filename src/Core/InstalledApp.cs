@@ -82,7 +82,7 @@ public sealed record InstalledApp(string Name, string Publisher, string Version,
     {
         get
         {
-            var parts = new System.Collections.Generic.List<string> { TypeText };
+            var parts = new List<string> { TypeText };
             if (!string.IsNullOrWhiteSpace(Publisher)) parts.Add("by " + Publisher);
             if (!string.IsNullOrWhiteSpace(Version)) parts.Add("version " + Version);
             // Store and hidden notes exclude each other, with Store taking precedence.

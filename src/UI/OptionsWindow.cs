@@ -272,16 +272,16 @@ public sealed class OptionsWindow : Window
         _cfg.CleanLeftovers = b.CleanLeftovers;
         // A new list each time. Assigning b's list directly would let _cfg and _before share one
         // list.
-        _cfg.ExcludeRegistry = new System.Collections.Generic.List<string>(b.ExcludeRegistry);
-        _cfg.ExcludeFolders = new System.Collections.Generic.List<string>(b.ExcludeFolders);
+        _cfg.ExcludeRegistry = new List<string>(b.ExcludeRegistry);
+        _cfg.ExcludeFolders = new List<string>(b.ExcludeFolders);
         _cfg.JunkToRecycleBin = b.JunkToRecycleBin;
         _cfg.IgnoreRecentFiles = b.IgnoreRecentFiles;
         _cfg.IgnoreRecentHours = b.IgnoreRecentHours;
-        _cfg.JunkExclude = new System.Collections.Generic.List<string>(b.JunkExclude);
-        _cfg.JunkInclude = new System.Collections.Generic.List<string>(b.JunkInclude);
+        _cfg.JunkExclude = new List<string>(b.JunkExclude);
+        _cfg.JunkInclude = new List<string>(b.JunkInclude);
         // Each rule is copied as well. RuleRow ticks change rule objects in place, so sharing them
         // would leak those edits into the snapshot.
-        _cfg.JunkRules = new System.Collections.Generic.List<JunkRule>(
+        _cfg.JunkRules = new List<JunkRule>(
             b.JunkRules.Select(r => new JunkRule
             {
                 Pattern = r.Pattern,
@@ -406,7 +406,7 @@ public sealed class OptionsWindow : Window
     {
         // Holds the collectors of the sub page now showing. It is cleared on every redraw so stale
         // controls are never read.
-        var collectors = new System.Collections.Generic.List<Action>();
+        var collectors = new List<Action>();
         var sub = new ContentControl { MinWidth = 440, MinHeight = 240 };
         var nav = SmallNav("General", "Exclude");
         // Rebuilds the selected sub page; keepEdits first files what the old sub page holds.
@@ -438,7 +438,7 @@ public sealed class OptionsWindow : Window
         return page;
     }
 
-    private UIElement UninstallerGeneralPage(System.Collections.Generic.List<Action> collectors)
+    private UIElement UninstallerGeneralPage(List<Action> collectors)
     {
         var page = new StackPanel();
         var confirm = Chk("Ask me before removing anything", _cfg.ConfirmBeforeRemove);
@@ -482,7 +482,7 @@ public sealed class OptionsWindow : Window
 
     private UIElement BuildJunkFiles()
     {
-        var collectors = new System.Collections.Generic.List<Action>();
+        var collectors = new List<Action>();
         var sub = new ContentControl { MinWidth = 440, MinHeight = 250 };
         var nav = SmallNav("General", "Exclude", "Include");
         // Rebuilds the selected sub page; keepEdits first files what the old sub page holds.
@@ -514,7 +514,7 @@ public sealed class OptionsWindow : Window
     }
 
     private UIElement JunkGeneralPage(
-        System.Collections.Generic.List<Action> collectors, Action redo)
+        List<Action> collectors, Action redo)
     {
         var page = new StackPanel();
         var recycle = Chk(
@@ -771,7 +771,7 @@ public sealed class OptionsWindow : Window
 
     // A path list with Add and Remove, edited in place. Used for both uninstall excludes
     // and junk folder lists.
-    private UIElement EditList(string title, System.Collections.Generic.List<string> data)
+    private UIElement EditList(string title, List<string> data)
     {
         var page = new StackPanel { Margin = new Thickness(0, 0, 0, 12) };
         page.Children.Add(Section(title));
