@@ -122,8 +122,7 @@ public partial class MainWindow : Window
                 group = f.Group;
                 Nav.Items.Add(new NavRow { Label = group.ToUpperInvariant() });
             }
-            ImageSource? icon = TryToolIcon(f);
-            Nav.Items.Add(new NavRow { Label = f.Name, IconUri = icon, Feature = f });
+            Nav.Items.Add(new NavRow { Label = f.Name, IconUri = TryToolIcon(f), Feature = f });
         }
 
         // The kept tool is reused only if it still exists and is still switched on; otherwise the
@@ -886,7 +885,7 @@ public partial class MainWindow : Window
         path.CaretIndex = 0;
 
         string attrs = "";
-        try { var a = File.GetAttributes(en.FullPath); attrs = a.ToString(); }
+        try { attrs = File.GetAttributes(en.FullPath).ToString(); }
         catch { attrs = "could not be read"; }
 
         // The code point of every character outside plain ASCII, so an odd-looking name

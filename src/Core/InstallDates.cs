@@ -93,11 +93,11 @@ public static class InstallDates
             return (Format(folder), DateSource.InstallFolder);
 
         // Some entries have no InstallLocation but point at their EXE.
-        foreach (var command in new[] { PathOf(uninstall), PathOf(displayIcon) })
+        foreach (var file in new[] { PathOf(uninstall), PathOf(displayIcon) })
         {
             // The uninstall command is tried before the display icon, and the first file with an
             // in-range date ends the search.
-            if (FileDate(command) is { } date)
+            if (FileDate(file) is { } date)
                 return (Format(date), DateSource.ProgramFile);
         }
 
@@ -123,7 +123,7 @@ public static class InstallDates
         try
         {
             var path = Environment.ExpandEnvironmentVariables(folder.Trim().Trim('"'));
-            if (!IsLocalOrExists(path)) return null;
+            if (!IsLocalOrUnknown(path)) return null;
             if (!Directory.Exists(path))
                 return null;
             // Creation time is read once for the check and again for the result; both calls give
@@ -139,7 +139,7 @@ public static class InstallDates
         try
         {
             var path = Environment.ExpandEnvironmentVariables(file.Trim().Trim('"'));
-            if (!IsLocalOrExists(path)) return null;
+            if (!IsLocalOrUnknown(path)) return null;
             if (!File.Exists(path)) return null;
             // A file copied over during an update carries its new creation time, so this estimate
             // can be later than the real install.
@@ -152,7 +152,7 @@ public static class InstallDates
     /// True for a local path, or when we cannot tell; false for UNC paths and
     /// mapped network drives.
     /// </summary>
-    private static bool IsLocalOrExists(string path)
+    private static bool IsLocalOrUnknown(string path)
     {
         try
         {

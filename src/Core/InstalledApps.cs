@@ -151,7 +151,7 @@ public static class InstalledApps
         // The grouping key joins name and version with "|", so "App 1.0" and "app 1.0" from two
         // lists become one entry, whichever was read first.
         timer.Stop();
-        // Listed counts what is left after duplicates are removed, less the store apps; this
+        // Registry counts what is left after duplicates are removed, less the store apps; this
         // assumes no store app was dropped as a duplicate.
         report = new LoadReport(Registry: list.Count - fromStore, Store: fromStore, Hidden: hiddenCount,
                                 Skipped: unreadable, Milliseconds: timer.ElapsedMilliseconds);

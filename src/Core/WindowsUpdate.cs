@@ -97,7 +97,7 @@ namespace Cynoria.Core
                     bool isDriver = false;
                     string kind = "Update";
 
-                    // Every update carries categories; driver lanes are tagged Driver.
+                    // Every update carries categories; driver updates are tagged Driver.
                     try
                     {
                         dynamic cats = u.Categories;
@@ -125,7 +125,7 @@ namespace Cynoria.Core
                     }
                     catch
                     {
-                        // categories unreadable on this lane
+                        // categories unreadable on this update
                     }
 
                     double mb = 0;
